@@ -1,0 +1,124 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+
+namespace ScreenCapturer {
+
+    public class ScreenCapturer : Form {
+        public const string sendImage_COMMAND = "GET";
+        public const string EXIT_COMMAND = "EXIT";
+
+        public const uint STARTCODE = 9999999;
+        public const uint ENDCODE = 6666666;
+        private byte[] _ba = null;
+
+
+        public ScreenCapturer() {
+            InitializeComponent();
+            go();
+
+        }
+
+        private void go() {
+            String input = null;
+            // Blank lines are skipped; only a non-empty line is parsed.
+            while (input == null || input.Length == 0) {
+                input = Console.In.ReadLine();
+            }
+            String[] tokens = input.Split(' ');
+            string command = tokens[0];
+            switch (command) {
+                case sendImage_COMMAND:
+                    // GET takes exactly four integers, width, height, x and y; other token counts
+                    // are ignored, and non-numeric tokens make int.Parse throw.
+                    if (tokens.Length == 5) {
+                        int w = int.Parse(tokens[1]);
+                        int h = int.Parse(tokens[2]);
+                        int offx = int.Parse(tokens[3]);
+                        int offy = int.Parse(tokens[4]);
+                        sendImage(w, h, offx, offy);
+                    }
+                    break;
+                case EXIT_COMMAND:
+                    Application.Exit();
+                    break;
+            }
+            // Calls itself after every command, so input keeps being read; each command handled
+            // adds one stack frame.
+            go();
+        }
+        /// <summary>
+        /// Frame: STARTCODE, width and height as little-endian 4-byte values (12 bytes), then the
+        /// pixels, then ENDCODE.
+        /// </summary>
+        private void sendImage(int w, int h, int offx, int offy) {
+            _ba = getScreenCapture(w, h, offx, offy);
+
+            Stream stdout = Console.OpenStandardOutput();
+            BinaryWriter writer = new BinaryWriter(stdout);
+           
+            using (MemoryStream memoryStream = new MemoryStream()) {
+                using (var w2 = new BinaryWriter(memoryStream)) {
+                    w2.Write(STARTCODE);
+                    w2.Write(w);
+                    w2.Write(h);
+                    byte[] headerBytes = memoryStream.ToArray();
+                    writer.Write(headerBytes);
+                  
+                }
+            }
+
+            writer.Write(_ba);
+            writer.Write(ENDCODE);
+        }
+
+        private byte[] getScreenCapture(int w, int h, int offx, int offy) {
+            int t = DateTime.Now.Millisecond;
+            // Bitmap throws unless w and h are both positive.
+            Bitmap bmp = new Bitmap(w, h);
+            Graphics g = Graphics.FromImage(bmp);
+            g.CopyFromScreen(new Point(offx, offy), Point.Empty, new Size(w, h));           
+            byte[] data = bitmapToBytes(bmp);            
+            int dt = DateTime.Now.Millisecond - t;
+            System.Diagnostics.Trace.WriteLine("Time required to compose data: " + dt);
+
+            return data;
+        }
+
+        private byte[] bitmapToBytes(Bitmap bmp) {
+            BitmapData bmpData = bmp.LockBits(new Rectangle(new Point(0, 0), bmp.Size), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+            // At 4 bytes per pixel the stride has no row padding: a 100×50 capture gives 400 × 50
+            // = 20000 bytes, each pixel stored as B, G, R, A.
+            int byteCount = bmpData.Stride * bmp.Height;
+            byte[] bytes = new byte[byteCount];            
+            Marshal.Copy(bmpData.Scan0, bytes, 0, byteCount);
+            bmp.UnlockBits(bmpData);
+            return bytes;
+
+        }
+        protected override void Dispose(bool disposing) {
+            if (disposing && (components != null)) {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        private void InitializeComponent() {
+            this.SuspendLayout();
+            this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
+            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
+            this.ClientSize = new System.Drawing.Size(246, 28);
+            this.MaximizeBox = false;
+            this.Name = "ScreenCapturer";
+            this.SizeGripStyle = System.Windows.Forms.SizeGripStyle.Hide;
+            this.Text = "Screen Capturer";
+            this.ResumeLayout(false);
+
+        }
+        private System.ComponentModel.IContainer components;
+    }
+}

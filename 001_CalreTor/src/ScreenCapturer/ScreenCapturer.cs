@@ -45,7 +45,7 @@ namespace ScreenCapturer {
                     break;
                 case EXIT_COMMAND:
                     Application.Exit();
-                    break;
+                    return;
             }
             // Calls itself after every command, so input keeps being read; each command handled
             // adds one stack frame.

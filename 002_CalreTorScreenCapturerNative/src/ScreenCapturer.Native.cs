@@ -179,4 +179,12 @@ namespace CalreTor.ScreenCapturer.Native
         int GetKeyState(PhysicalKeys key);
         NativeMessageBoxResult MessageBox(string message, string caption, NativeMessageBoxButton button);
     }
+
+    /// <summary>
+    /// The native COM class in ComDll.dll, created by the CLSID that Capturer registers.
+    /// </summary>
+    [System.Runtime.InteropServices.ComImport, System.Runtime.InteropServices.Guid("79B71282-BFD2-4EF6-970D-1E53A9B2524B")]
+    public class NativeClass
+    {
+    }
 }

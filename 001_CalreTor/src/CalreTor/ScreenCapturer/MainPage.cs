@@ -84,6 +84,10 @@ namespace CalreTor.ScreenCapturer
 
         protected override void OnNavigatedTo(NavigationEventArgs e)
         {
+            // A launch opens the page as a new navigation; returning to it does not.
+            if (e.NavigationMode == NavigationMode.New && !this.PreventAutoRun)
+                StartCaptureTask();
+
             // The null check keeps a second navigation from starting another worker while one is
             // pending. The completed handler clears the field.
             if (null == _backgroundWorker)
@@ -252,6 +256,13 @@ namespace CalreTor.ScreenCapturer
             {
                 AddToRecent(imgsByName[entry], fileByName[entry]);
             }
+        }
+
+        private void AddToRecent(ImageSource source, string path)
+        {
+            var element = new Image() { Source = source, Tag = path, Width = 144, Height = 240, Margin = new Thickness(4) };
+            GestureService.GetGestureListener(element).Tap += ImageElement_Tap;
+            this.m_latestPanel.Children.Add(element);
         }
 
         private void ClearRecent()

@@ -24,32 +24,34 @@ namespace ScreenCapturer {
         }
 
         private void go() {
-            String input = null;
-            // Blank lines are skipped; only a non-empty line is parsed.
-            while (input == null || input.Length == 0) {
-                input = Console.In.ReadLine();
+            while (true) {
+                String input = null;
+                // Blank lines are skipped; only a non-empty line is parsed. The end of input ends
+                // the program as EXIT does.
+                while (input == null || input.Length == 0) {
+                    input = Console.In.ReadLine() ?? EXIT_COMMAND;
+                }
+                String[] tokens = input.Split(' ');
+                string command = tokens[0];
+                switch (command) {
+                    case sendImage_COMMAND:
+                        // GET takes exactly four integers, width, height, x and y; other token counts
+                        // are ignored, and non-numeric tokens make int.Parse throw.
+                        if (tokens.Length == 5) {
+                            int w = int.Parse(tokens[1]);
+                            int h = int.Parse(tokens[2]);
+                            int offx = int.Parse(tokens[3]);
+                            int offy = int.Parse(tokens[4]);
+                            sendImage(w, h, offx, offy);
+                        }
+                        break;
+                    case EXIT_COMMAND:
+                        // No message loop runs while the constructor reads input, so Application.Exit
+                        // could not end the program.
+                        Environment.Exit(0);
+                        return;
+                }
             }
-            String[] tokens = input.Split(' ');
-            string command = tokens[0];
-            switch (command) {
-                case sendImage_COMMAND:
-                    // GET takes exactly four integers, width, height, x and y; other token counts
-                    // are ignored, and non-numeric tokens make int.Parse throw.
-                    if (tokens.Length == 5) {
-                        int w = int.Parse(tokens[1]);
-                        int h = int.Parse(tokens[2]);
-                        int offx = int.Parse(tokens[3]);
-                        int offy = int.Parse(tokens[4]);
-                        sendImage(w, h, offx, offy);
-                    }
-                    break;
-                case EXIT_COMMAND:
-                    Application.Exit();
-                    return;
-            }
-            // Calls itself after every command, so input keeps being read; each command handled
-            // adds one stack frame.
-            go();
         }
         /// <summary>
         /// Frame: STARTCODE, width and height as little-endian 4-byte values (12 bytes), then the
@@ -77,16 +79,17 @@ namespace ScreenCapturer {
         }
 
         private byte[] getScreenCapture(int w, int h, int offx, int offy) {
-            int t = DateTime.Now.Millisecond;
+            DateTime t = DateTime.Now;
             // Bitmap throws unless w and h are both positive.
-            Bitmap bmp = new Bitmap(w, h);
-            Graphics g = Graphics.FromImage(bmp);
-            g.CopyFromScreen(new Point(offx, offy), Point.Empty, new Size(w, h));           
-            byte[] data = bitmapToBytes(bmp);            
-            int dt = DateTime.Now.Millisecond - t;
-            System.Diagnostics.Trace.WriteLine("Time required to compose data: " + dt);
+            using (Bitmap bmp = new Bitmap(w, h))
+            using (Graphics g = Graphics.FromImage(bmp)) {
+                g.CopyFromScreen(new Point(offx, offy), Point.Empty, new Size(w, h));           
+                byte[] data = bitmapToBytes(bmp);            
+                double dt = (DateTime.Now - t).TotalMilliseconds;
+                System.Diagnostics.Trace.WriteLine("Time required to compose data: " + dt);
 
-            return data;
+                return data;
+            }
         }
 
         private byte[] bitmapToBytes(Bitmap bmp) {

@@ -74,13 +74,19 @@ public class ScreenCapturerTests
         }
     }
 
-    [Fact]
-    public void ExitEndsTheProgram()
+    // EXIT, or the end of standard input (null), ends the program.
+    [Theory]
+    [InlineData("EXIT")]
+    [InlineData(null)]
+    public void ExitEndsTheProgram(string command)
     {
         var capturer = StartCapturer();
         try
         {
-            capturer.StandardInput.WriteLine("EXIT");
+            if (command != null)
+                capturer.StandardInput.WriteLine(command);
+            else
+                capturer.StandardInput.Close();
             Assert.True(capturer.WaitForExit(30000));
             Assert.Equal(0, capturer.ExitCode);
         }
@@ -96,8 +102,9 @@ public class ScreenCapturerTests
         var capturer = StartCapturer();
         try
         {
-            // Only the last GET answers, so the first frame read must be its 2 x 1 one.
-            capturer.StandardInput.Write("\n\nGET 1 1\nGET 1 1 0 0 0\nGET 2 1 0 0\n");
+            // Only the last GET answers, so the first frame read must be its 2 x 1 one. The many
+            // ignored GETs before it make a long session, which must not exhaust the stack.
+            capturer.StandardInput.Write("\n\nGET 1 1\nGET 1 1 0 0 0\n" + string.Concat(Enumerable.Repeat("GET 1 1\n", 200000)) + "GET 2 1 0 0\n");
             ReadFrame(new BinaryReader(capturer.StandardOutput.BaseStream), 2, 1);
         }
         finally

@@ -137,9 +137,11 @@ namespace CalreTor.ScreenCapturer
             catch (InvalidOperationException exception)
             {
                 // Only the disabled-by-user error is recognised, by its message text. Any other
-                // InvalidOperationException is ignored without notice.
+                // InvalidOperationException is shown as it is.
                 if (exception.Message.Contains("BNS Error: The action is disabled"))
                     MessageBox.Show("Background agents for this application have been disabled by the user.");
+                else
+                    MessageBox.Show(exception.Message);
             }
         }
 
@@ -206,8 +208,10 @@ namespace CalreTor.ScreenCapturer
                         using (var output = isoStore.OpenFile(image, System.IO.FileMode.Open, System.IO.FileAccess.Read))
                         {
                             // and add to phone gallery
-                            var library = new Microsoft.Xna.Framework.Media.MediaLibrary();
-                            var current = library.SavePicture(Properties.AppResources.DefaultNameForPictureHub, output);
+                            using (var library = new Microsoft.Xna.Framework.Media.MediaLibrary())
+                            {
+                                var current = library.SavePicture(Properties.AppResources.DefaultNameForPictureHub, output);
+                            }
                         }
                     }
 

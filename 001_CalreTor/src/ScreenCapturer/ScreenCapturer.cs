@@ -9,21 +9,20 @@ using System.Windows.Forms;
 namespace ScreenCapturer {
 
     public class ScreenCapturer : Form {
-        public const string sendImage_COMMAND = "GET";
+        public const string GET_COMMAND = "GET";
         public const string EXIT_COMMAND = "EXIT";
 
         public const uint STARTCODE = 9999999;
         public const uint ENDCODE = 6666666;
-        private byte[] _ba = null;
 
 
         public ScreenCapturer() {
             InitializeComponent();
-            go();
+            readCommands();
 
         }
 
-        private void go() {
+        private void readCommands() {
             while (true) {
                 String input = null;
                 // Blank lines are skipped; only a non-empty line is parsed. The end of input ends
@@ -34,7 +33,7 @@ namespace ScreenCapturer {
                 String[] tokens = input.Split(' ');
                 string command = tokens[0];
                 switch (command) {
-                    case sendImage_COMMAND:
+                    case GET_COMMAND:
                         // GET takes exactly four integers, width, height, x and y; other token counts
                         // are ignored, and non-numeric tokens make int.Parse throw.
                         if (tokens.Length == 5) {
@@ -58,23 +57,23 @@ namespace ScreenCapturer {
         /// pixels, then ENDCODE.
         /// </summary>
         private void sendImage(int w, int h, int offx, int offy) {
-            _ba = getScreenCapture(w, h, offx, offy);
+            byte[] pixels = getScreenCapture(w, h, offx, offy);
 
             Stream stdout = Console.OpenStandardOutput();
             BinaryWriter writer = new BinaryWriter(stdout);
            
             using (MemoryStream memoryStream = new MemoryStream()) {
-                using (var w2 = new BinaryWriter(memoryStream)) {
-                    w2.Write(STARTCODE);
-                    w2.Write(w);
-                    w2.Write(h);
+                using (var headerWriter = new BinaryWriter(memoryStream)) {
+                    headerWriter.Write(STARTCODE);
+                    headerWriter.Write(w);
+                    headerWriter.Write(h);
                     byte[] headerBytes = memoryStream.ToArray();
                     writer.Write(headerBytes);
                   
                 }
             }
 
-            writer.Write(_ba);
+            writer.Write(pixels);
             writer.Write(ENDCODE);
         }
 
@@ -86,7 +85,7 @@ namespace ScreenCapturer {
                 g.CopyFromScreen(new Point(offx, offy), Point.Empty, new Size(w, h));           
                 byte[] data = bitmapToBytes(bmp);            
                 double dt = (DateTime.Now - t).TotalMilliseconds;
-                System.Diagnostics.Trace.WriteLine("Time required to compose data: " + dt);
+                Trace.WriteLine("Time required to compose data: " + dt);
 
                 return data;
             }

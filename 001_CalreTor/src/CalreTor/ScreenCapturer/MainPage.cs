@@ -25,7 +25,7 @@ namespace CalreTor.ScreenCapturer
         /// Defaults are auto-run not prevented and a one-minute duration. Every change is saved to
         /// application settings at once.
         /// </summary>
-        public static readonly DependencyProperty PreventAutoRunProperty = DependencyProperty.Register("PreventAutoRun", typeof(bool), typeof(MainPage), new PropertyMetadata(false, OnPreventAutoRunValueChanged));
+        public static readonly DependencyProperty PreventAutoRunProperty = DependencyProperty.Register("PreventAutoRun", typeof(bool), typeof(MainPage), new PropertyMetadata(false, OnPreventAutoRunChanged));
         public static readonly DependencyProperty DurationProperty = DependencyProperty.Register("Duration", typeof(int), typeof(MainPage), new PropertyMetadata(1, OnDurationChanged));
 
         private System.ComponentModel.BackgroundWorker _backgroundWorker;
@@ -50,10 +50,10 @@ namespace CalreTor.ScreenCapturer
             set { this.SetValue(PreventAutoRunProperty, value); }
         }
 
-        private static void OnPreventAutoRunValueChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
+        private static void OnPreventAutoRunChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
         {
-            var me = sender as MainPage;
-            _settings["PreventAutoRun"] = me.PreventAutoRun;
+            var page = sender as MainPage;
+            _settings["PreventAutoRun"] = page.PreventAutoRun;
             _settings.Save();
         }
 
@@ -65,8 +65,8 @@ namespace CalreTor.ScreenCapturer
 
         private static void OnDurationChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
         {
-            var me = sender as MainPage;
-            _settings["Duration"] = me.Duration;
+            var page = sender as MainPage;
+            _settings["Duration"] = page.Duration;
             _settings.Save();
         }
 
@@ -97,8 +97,8 @@ namespace CalreTor.ScreenCapturer
                     {
                         // The wait runs on the worker thread, so the page can render first. The
                         // conversion is dispatched back because it builds UI elements and bitmaps.
-                        System.Threading.Thread.Sleep(1000);
-                        // reissue serach for latest images
+                        Thread.Sleep(1000);
+                        // reissue search for latest images
                         this.Dispatcher.BeginInvoke(() => { CollectCaptures(); });
                     });
 
@@ -113,26 +113,25 @@ namespace CalreTor.ScreenCapturer
 
         private void StartCaptureTask()
         {
-            string name = TASK_NAME;
-            ResourceIntensiveTask task = ScheduledActionService.Find(name) as ResourceIntensiveTask;
+            ResourceIntensiveTask task = ScheduledActionService.Find(TASK_NAME) as ResourceIntensiveTask;
             // An action with the same name is removed first, because adding a duplicate name
             // fails.
             if (null != task)
             {
-                DeleteTask(name);
+                DeleteTask(TASK_NAME);
             }
             // Expiry counts from now. For example, Duration 5 gives a task that expires five
             // minutes after the tap.
-            task = new ResourceIntensiveTask(name)
+            task = new ResourceIntensiveTask(TASK_NAME)
             {
-                ExpirationTime = DateTime.Now.AddMinutes((double)Duration),
+                ExpirationTime = DateTime.Now.AddMinutes(Duration),
             };
 
             try
             {
                 ScheduledActionService.Add(task);
                 // Asks the system to run the agent at once instead of on its normal schedule.
-                ScheduledActionService.LaunchForTest(name, TimeSpan.FromSeconds(0));
+                ScheduledActionService.LaunchForTest(TASK_NAME, TimeSpan.FromSeconds(0));
             }
             catch (InvalidOperationException exception)
             {
@@ -165,7 +164,7 @@ namespace CalreTor.ScreenCapturer
             ClearRecent();
 
             // process captured images
-            using (var isoStore = System.IO.IsolatedStorage.IsolatedStorageFile.GetUserStoreForApplication())
+            using (var isoStore = IsolatedStorageFile.GetUserStoreForApplication())
             {
                 // Frames are numbered from 1 up to 20 at most. The first missing number ends the
                 // pass, so frames after a gap are not converted this time.
@@ -178,7 +177,7 @@ namespace CalreTor.ScreenCapturer
                         // exit this loop we have run out of entries
                         break;
                     }
-                    using (var input = new System.IO.IsolatedStorage.IsolatedStorageFileStream(frame, System.IO.FileMode.Open, isoStore))
+                    using (var input = new IsolatedStorageFileStream(frame, System.IO.FileMode.Open, isoStore))
                     {
                         byte[] buffer = new byte[input.Length];
                         input.Read(buffer, 0, buffer.Length);
@@ -188,16 +187,16 @@ namespace CalreTor.ScreenCapturer
                         // second to bits 8–15 and the third to bits 16–23 of the packed ARGB
                         // value. A frame therefore needs at least 480 × 800 × 3 = 1,152,000 bytes,
                         // or indexing past the buffer throws.
-                        for (int h = 0; h < 480 * 800; h++)
+                        for (int pixel = 0; pixel < 480 * 800; pixel++)
                         {
                             // 0xFF000000 is a uint literal above int.MaxValue, so unchecked keeps
                             // its bits. It sets alpha to 255, which makes every pixel opaque.
-                            int frag = unchecked((int)0xFF000000);
-                            frag |= buffer[idx++];
-                            frag |= ((int)buffer[idx++]) << 8;
-                            frag |= ((int)buffer[idx++]) << 16;
+                            int color = unchecked((int)0xFF000000);
+                            color |= buffer[idx++];
+                            color |= buffer[idx++] << 8;
+                            color |= buffer[idx++] << 16;
 
-                            wbmp.Pixels[h] = frag;
+                            wbmp.Pixels[pixel] = color;
                         }
                         using (var output = isoStore.CreateFile(image))
                         {
@@ -208,9 +207,9 @@ namespace CalreTor.ScreenCapturer
                         using (var output = isoStore.OpenFile(image, System.IO.FileMode.Open, System.IO.FileAccess.Read))
                         {
                             // and add to phone gallery
-                            using (var library = new Microsoft.Xna.Framework.Media.MediaLibrary())
+                            using (var library = new MediaLibrary())
                             {
-                                var current = library.SavePicture(Properties.AppResources.DefaultNameForPictureHub, output);
+                                library.SavePicture(Properties.AppResources.DefaultNameForPictureHub, output);
                             }
                         }
                     }
@@ -231,9 +230,9 @@ namespace CalreTor.ScreenCapturer
         {
             // Both maps are keyed by last write time, so two images with the same time make Add
             // throw.
-            var fileByName = new System.Collections.Generic.Dictionary<DateTimeOffset, string>();
-            var imgsByName = new System.Collections.Generic.Dictionary<DateTimeOffset, ImageSource>();
-            using (var isoStore = System.IO.IsolatedStorage.IsolatedStorageFile.GetUserStoreForApplication())
+            var fileByTime = new Dictionary<DateTimeOffset, string>();
+            var imageByTime = new Dictionary<DateTimeOffset, ImageSource>();
+            using (var isoStore = IsolatedStorageFile.GetUserStoreForApplication())
             {
                 for (int i = 1; i <= 20; i++)
                 {
@@ -248,17 +247,17 @@ namespace CalreTor.ScreenCapturer
                         var bmp = new BitmapImage();
                         bmp.SetSource(output);
 
-                        fileByName.Add(moment, image);
-                        imgsByName.Add(moment, bmp);
+                        fileByTime.Add(moment, image);
+                        imageByTime.Add(moment, bmp);
                     }
                 }
             }
 
             // The newest capture is listed first.
-            var timeStamps = imgsByName.Keys.OrderByDescending((item) => item);
+            var timeStamps = imageByTime.Keys.OrderByDescending((item) => item);
             foreach( var entry in timeStamps)
             {
-                AddToRecent(imgsByName[entry], fileByName[entry]);
+                AddToRecent(imageByTime[entry], fileByTime[entry]);
             }
         }
 
@@ -278,14 +277,14 @@ namespace CalreTor.ScreenCapturer
         {
             // The tile's Tag holds the JPEG's isolated-storage name. Only that local copy is
             // deleted; the picture already saved to the media library stays.
-            var me = sender as FrameworkElement;
-            var path = me.Tag as string;
-            using (var isoStore = System.IO.IsolatedStorage.IsolatedStorageFile.GetUserStoreForApplication())
+            var element = sender as FrameworkElement;
+            var path = element.Tag as string;
+            using (var isoStore = IsolatedStorageFile.GetUserStoreForApplication())
             {
                 if (isoStore.FileExists(path))
                     isoStore.DeleteFile(path);
             }
-            this.m_latestPanel.Children.Remove(me);
+            this.m_latestPanel.Children.Remove(element);
         }
     }
 }

@@ -94,9 +94,9 @@ namespace CalreTor.ScreenCapturer.Native
                 // Alpha is forced to 0xFF so every pixel is opaque; the three source bytes fill
                 // bits 0-7, 8-15 and 16-23 in that order, e.g. bytes 10,20,30 give 0xFF1E140A.
                 int color = unchecked((int)0xFF000000);
-                color |= (int)pixels[j++];
-                color |= ((int)pixels[j++]) << 8;
-                color |= ((int)pixels[j++]) << 16;
+                color |= pixels[j++];
+                color |= pixels[j++] << 8;
+                color |= pixels[j++] << 16;
                 bitmap.Pixels[i] = color;
             }
 
